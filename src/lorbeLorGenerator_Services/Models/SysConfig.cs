@@ -1,0 +1,7 @@
+namespace lorbeLor.Models
+{
+    public class SysConfig
+    {
+        public int Triggerinterval { get; set; }
+    }
+}
