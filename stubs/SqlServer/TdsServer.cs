@@ -155,7 +155,7 @@ static class TdsServer
                 p += 2 + length;
                 int at = p - length;
                 if (length == 0) return null;
-                if (type == 0x6D) return length == 4 ? BitConverter.ToSingle(m, at) : BitConverter.ToDouble(m, at);
+                if (type == 0x6D) return length == 4 ? (double)BitConverter.ToSingle(m, at) : BitConverter.ToDouble(m, at);
                 return length switch { 1 => m[at], 2 => BitConverter.ToInt16(m, at), 4 => BitConverter.ToInt32(m, at), _ => (object)BitConverter.ToInt64(m, at) };
             }
             case 0x6A: case 0x6C:   // DECIMALN, NUMERICN
