@@ -21,7 +21,7 @@ namespace lorbeLor
         private string Logsconnection = "";
         private string isTrace = System.Configuration.ConfigurationManager.AppSettings["isTrace"];
         int Timers = Convert.ToInt32(ConfigurationManager.AppSettings["Timer"]);
-        int timerTick = Convert.ToInt16(ConfigurationManager.AppSettings["timerTick"]);
+        int timerTick = Convert.ToInt32(ConfigurationManager.AppSettings["timerTick"]);
         long tick = 1;
         private System.ComponentModel.IContainer components = null;
         public Stats()
@@ -32,12 +32,12 @@ namespace lorbeLor
             {
                 timer = new System.Timers.Timer(timerTick);
                 this.timer.Elapsed += new System.Timers.ElapsedEventHandler(this.WorkProcess);
-                connection = encDec.AesDecryptString(ConfigurationManager.ConnectionStrings["DataContext"].ConnectionString, "REPLACE_WITH_KEY");
-                Logsconnection = encDec.AesDecryptString(ConfigurationManager.ConnectionStrings["LogsConnection"].ConnectionString, "REPLACE_WITH_KEY");
+                connection = encDec.AesDecryptString(ConfigurationManager.ConnectionStrings["DataContext"].ConnectionString, ConfigurationManager.AppSettings["ConnectionStringKey"]);
+                Logsconnection = encDec.AesDecryptString(ConfigurationManager.ConnectionStrings["LogsConnection"].ConnectionString, ConfigurationManager.AppSettings["ConnectionStringKey"]);
             }
             catch (Exception e)
             {
-                function.InsertErrorLogs("Error Log DailyFileGenerator", e.InnerException);
+                function.InsertErrorLogs("Error Log DailyFileGenerator", e.InnerException ?? e);
             }
         }
         protected override void OnStart(string[] args)
@@ -50,7 +50,7 @@ namespace lorbeLor
             }
             catch (Exception e)
             {
-                function.InsertErrorLogs("Error Log OnStart", e.InnerException);
+                function.InsertErrorLogs("Error Log OnStart", e.InnerException ?? e);
                 timer.Enabled = false;
             }
         }
@@ -65,7 +65,7 @@ namespace lorbeLor
             }
             catch (Exception e)
             {
-                function.InsertErrorLogs("Error Log OnStop", e.InnerException);
+                function.InsertErrorLogs("Error Log OnStop", e.InnerException ?? e);
                 timer.Enabled = false;
             }
         }
@@ -102,7 +102,8 @@ namespace lorbeLor
             }
             catch (Exception s)
             {
-                function.InsertErrorLogs("Error Log StatsGenerator Process", s.InnerException);
+                function.InsertErrorLogs("Error Log StatsGenerator Process", s.InnerException ?? s);
+                timer.Enabled = true;
 
             }
         }//WORK PROCESS
@@ -134,6 +135,7 @@ namespace lorbeLor
                         DataTable dataTableRegularAmbUsers = function.RegularAmbassadorUsers(AM_Config);
 
                         function.ExportAmbassadortoExcel(dataTableRegularChildAmbUsers, dataTableProffesionalAmbUsers, dataTableRegularAmbUsers);
+                        isUserNotificationReportDone = true;
 
 
                     }
@@ -159,7 +161,7 @@ namespace lorbeLor
             }
             catch (Exception e)
             {
-                function.InsertErrorLogs("Error Log WorkProcess", e.InnerException);
+                function.InsertErrorLogs("Error Log WorkProcess", e.InnerException ?? e);
 
             }
 

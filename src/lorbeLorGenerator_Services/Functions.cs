@@ -42,8 +42,8 @@ namespace lorbeLor
         #region Default constructor
         public Functions()
         {
-            connection = EncDec.AesDecryptString(ConfigurationManager.ConnectionStrings["DataContext"].ConnectionString, "<CONNECTION_STRING_KEY>");
-            Logsconnection = EncDec.AesDecryptString(ConfigurationManager.ConnectionStrings["LogsConnection"].ConnectionString, "<CONNECTION_STRING_KEY>");
+            connection = EncDec.AesDecryptString(ConfigurationManager.ConnectionStrings["DataContext"].ConnectionString, ConfigurationManager.AppSettings["ConnectionStringKey"]);
+            Logsconnection = EncDec.AesDecryptString(ConfigurationManager.ConnectionStrings["LogsConnection"].ConnectionString, ConfigurationManager.AppSettings["ConnectionStringKey"]);
         }
         #endregion
 
@@ -843,8 +843,8 @@ namespace lorbeLor
                         DetailObj.AmbassadorUserID = sdr["AmbassadorUserID"] == null ? 0 : Convert.ToDecimal(sdr["AmbassadorUserID"].ToString());
                         DetailObj.AmbassadorName = sdr["AmbassadorName"] == null ? "" : sdr["AmbassadorName"].ToString();
                         DetailObj.ChildName = sdr["ChildName"] == null ? "" : sdr["ChildName"].ToString();
-                        DetailObj.AmbassadorMobileNO = sdr["AmbassadorMobileNO"] == null ? "" : EncDec.AesDecryptString(sdr["AmbassadorMobileNO"].ToString(), "<MOBILE_NUMBER_KEY>");
-                        DetailObj.ChildMobileNO = sdr["ChildMobileNO"] == null ? "" : EncDec.AesDecryptString(sdr["ChildMobileNO"].ToString(), "<MOBILE_NUMBER_KEY>");
+                        DetailObj.AmbassadorMobileNO = sdr["AmbassadorMobileNO"] == null ? "" : EncDec.AesDecryptString(sdr["AmbassadorMobileNO"].ToString(), ConfigurationManager.AppSettings["MobileNumberKey"]);
+                        DetailObj.ChildMobileNO = sdr["ChildMobileNO"] == null ? "" : EncDec.AesDecryptString(sdr["ChildMobileNO"].ToString(), ConfigurationManager.AppSettings["MobileNumberKey"]);
                         DetailObj.Status = sdr["Status"] == null ? "" : sdr["Status"].ToString();
                         DetailObj.DateAdded = sdr["DateAdded"] == null ? "" : sdr["DateAdded"].ToString();
                         DetailObj.DateTreated = sdr["DateTreated"] == null ? "" : sdr["DateTreated"].ToString();
@@ -937,7 +937,7 @@ namespace lorbeLor
                         Users_Ambassadors DetailObj = new Users_Ambassadors();
                         DetailObj.AmbassadorUserID = sdr["AmbassadorUserID"] == null ? 0 : Convert.ToDecimal(sdr["AmbassadorUserID"].ToString());
                         DetailObj.AmbassadorName = sdr["AmbassadorName"] == null ? "" : sdr["AmbassadorName"].ToString();
-                        DetailObj.AmbassadorMobileNO = sdr["AmbassadorMobileNO"] == null ? "" : EncDec.AesDecryptString(sdr["AmbassadorMobileNO"].ToString(), "<MOBILE_NUMBER_KEY>");
+                        DetailObj.AmbassadorMobileNO = sdr["AmbassadorMobileNO"] == null ? "" : EncDec.AesDecryptString(sdr["AmbassadorMobileNO"].ToString(), ConfigurationManager.AppSettings["MobileNumberKey"]);
                         DetailObj.Status = sdr["Status"] == null ? "" : sdr["Status"].ToString();
                         DetailObj.DateAdded = sdr["DateAdded"] == null ? "" : sdr["DateAdded"].ToString();
                         DetailObj.DateTreated = sdr["DateTreated"] == null ? "" : sdr["DateTreated"].ToString();
@@ -1925,6 +1925,8 @@ namespace lorbeLor
                 List<ExcelNotificationResult> lstResults = new List<ExcelNotificationResult>();
                 for (int i = 0; i < PushMarketingNotificationlst.Count; i++)
                 {
+                    AndroidPayLoad = "";
+                    IphonePayLoad = "";
                     NotficationResult result = new NotficationResult();
                     PushedNotifications pushedNotification = lstPushedNotifications.Where(o => o.ThreadID == PushMarketingNotificationlst[i].ThreadID).FirstOrDefault();
                     result.Total = PushMarketingNotificationlst[i].Count;
@@ -2012,7 +2014,7 @@ namespace lorbeLor
                     DateTime dateTo = dateCreated.AddHours(TriggerInterval);
                     string strTo = dateTo.ToString("yyyyMMddHH") + "0000";
                     string strFrom = dateCreated.ToString("yyyyMMddHH") + "0000";
-                    int CurrentFlag = Convert.ToInt32(payLoad.ID);
+                    int CurrentFlag = payLoad.ID == "" ? 0 : Convert.ToInt32(payLoad.ID);
                     decimal TriggerCount = GetTriggerCount(strFrom, strTo, CurrentFlag);
                     ExcelNotificationResult excelResult = new ExcelNotificationResult();
                     excelResult.Date = date;

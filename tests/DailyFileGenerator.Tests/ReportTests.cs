@@ -37,6 +37,12 @@ namespace lorbeLor.Tests
             stats.Halt();
         }
 
+        static void AssertTreatedNow()
+        {
+            var treated = DateTime.ParseExact((string)Rows(Data, "select Datetreated from StatsGenerator_Config")[0][0], "yyMMddHHmmssfff", CultureInfo.InvariantCulture);
+            Assert.True(DateTime.Now - treated < TimeSpan.FromMinutes(1));
+        }
+
         [Fact]
         public void AmbassadorReportHasItsThreeSectionsAndIsMailed()
         {
@@ -87,6 +93,7 @@ namespace lorbeLor.Tests
                 "1001,Rita Haddad,96170000001,Basic,1,ChildCount: 1-Genuine: 3-Specific: 2",
                 "", "", "", "", ""), csv.Replace("\r\n", "\n"));
             Assert.Equal(csv, standIns.Mailed("ambassadors@lorbelor.test", "AmbassadorReport(" + Today + ").csv").TrimStart('\uFEFF'));
+            AssertTreatedNow();   // also without the notification report, so that it runs once a day
         }
 
         [Fact]
@@ -100,6 +107,7 @@ namespace lorbeLor.Tests
                 "{\"DeviceType\":\"Android\",\"isSent\":true,\"PayLoad\":\"\"},{\"DeviceType\":\"Android\",\"isSent\":false,\"PayLoad\":\"\"}," +
                 "{\"DeviceType\":\"iPhone\",\"isSent\":true,\"PayLoad\":\"\"},{\"DeviceType\":\"iPad\",\"isSent\":false,\"PayLoad\":\"\"}]");
             Campaign(2, "thread-2", 200, "[]");   // not more than 200 recipients
+            Campaign(3, "thread-3", 300, "[{\"DeviceType\":\"iPhone\",\"isSent\":true,\"PayLoad\":\"{\\\"aps\\\":{\\\"alert\\\":\\\"Summer offer\\\"}}\"}]");   // no Android payload, no ID
             foreach (string at in new[] { Ago(1, "yyyyMMdd") + "113000", Ago(1, "yyyyMMdd") + "200000", Ago(2, "yyyyMMdd") + "090000" })
                 Exec(Data, "insert into User_Notification_Trigger (UserID, Flag, DateCreated) values (1, 7, @p0)", at);
             Exec(Data, "insert into User_Notification_Trigger (UserID, Flag, DateCreated) values (1, 8, @p0)", Ago(1, "yyyyMMdd") + "113000");
@@ -112,10 +120,10 @@ namespace lorbeLor.Tests
                 return;
             }
             string line = Ago(1, "dd-MM-yyyy") + ",\"Spring offer\",250,2,1.2,1,1,2,1,2";
-            Assert.Equal(new[] { NotificationHeader, line }, File.ReadAllLines(NotificationFile));
+            string iPhoneOnly = Ago(1, "dd-MM-yyyy") + ",\"Summer offer\",300,0,0.33,1,0,0,0,0";
+            Assert.Equal(new[] { NotificationHeader, line, iPhoneOnly }, File.ReadAllLines(NotificationFile));
             Assert.Equal(File.ReadAllText(NotificationFile), standIns.Mailed("marketing@lorbelor.test", "NotificationReport(" + Today + ").csv").TrimStart('\uFEFF'));
-            var treated = DateTime.ParseExact((string)Rows(Data, "select Datetreated from StatsGenerator_Config")[0][0], "yyMMddHHmmssfff", CultureInfo.InvariantCulture);
-            Assert.True(DateTime.Now - treated < TimeSpan.FromMinutes(1));
+            AssertTreatedNow();
         }
 
         [Fact]
@@ -128,6 +136,17 @@ namespace lorbeLor.Tests
 
             Assert.False(Directory.Exists(AppData));
             Assert.Empty(Directory.GetFiles(standIns.MailFolder));
+        }
+
+        [Fact]
+        public void AnUnreadableTreatedDateIsLoggedWithItsError()
+        {
+            Config(dateTreated: "yesterday", ambassadorReport: true);
+
+            RunStatsProgram();
+
+            Assert.Contains(LogLines(), l => l.StartsWith("Error Log WorkProcess: ") && l.Length > "Error Log WorkProcess: ".Length);
+            Assert.False(Directory.Exists(AppData));
         }
 
         [Fact]

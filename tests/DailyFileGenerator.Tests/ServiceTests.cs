@@ -53,10 +53,32 @@ namespace lorbeLor.Tests
                 Assert.True(DateTime.Now - heartbeat < TimeSpan.FromMinutes(1));
                 Assert.Contains("PROCESS: OUT isProcessON = False NEXT TICK = 2 IN 654321 ms", LogLines());
                 Assert.False(Directory.Exists(AppData));   // only a service that is ON runs the reports
+                Assert.DoesNotContain(LogLines(), l => l.StartsWith("Error Log"));   // the connection strings were read
 
                 Exec(Data, "delete from StatsGenerator_Config");
                 stats.WorkProcess(null, EventArgs.Empty);
                 Assert.Contains("ERROR: Couldnt get StatsGenerator configuration-Didnt Run The Service  NEXT TICK = 3 IN 60000 ms", LogLines());
+            }
+            finally
+            {
+                stats.Halt();
+            }
+        }
+
+        [Fact]
+        public void ATickThatFailsIsLoggedAndTheTimerGoesOn()
+        {
+            Config(msTimeDelay: -1);
+            Service(ThisService, "OFF", 0, 1);
+            var stats = new TestStats();
+            try
+            {
+                stats.WorkProcess(null, EventArgs.Empty);
+                Assert.Contains(LogLines(), l => l.StartsWith("Error Log StatsGenerator Process: ") && l.Length > "Error Log StatsGenerator Process: ".Length);
+
+                for (int i = 0; i < 50 && LogLines().Count(l => l == "PROCESS: IN CURRENT TICK = 1") < 2; i++)
+                    Thread.Sleep(200);
+                Assert.Equal(2, LogLines().Count(l => l == "PROCESS: IN CURRENT TICK = 1"));   // the next tick, at the timerTick interval
             }
             finally
             {
