@@ -76,9 +76,10 @@ namespace lorbeLor.Tests
                 stats.WorkProcess(null, EventArgs.Empty);
                 Assert.Contains(LogLines(), l => l.StartsWith("Error Log StatsGenerator Process: ") && l.Length > "Error Log StatsGenerator Process: ".Length);
 
-                for (int i = 0; i < 50 && LogLines().Count(l => l == "PROCESS: IN CURRENT TICK = 1") < 2; i++)
+                // the next tick, at the timerTick interval; waited for to its end, so that it does not turn the timer on after Halt
+                for (int i = 0; i < 50 && LogLines().Count(l => l.StartsWith("Error Log StatsGenerator Process: ")) < 2; i++)
                     Thread.Sleep(200);
-                Assert.Equal(2, LogLines().Count(l => l == "PROCESS: IN CURRENT TICK = 1"));   // the next tick, at the timerTick interval
+                Assert.Equal(2, LogLines().Count(l => l == "PROCESS: IN CURRENT TICK = 1"));
             }
             finally
             {
