@@ -123,8 +123,8 @@ namespace lorbeLor
 
                 function.InsertLogs("StatsProgram", "PushUserNotification at " + datenow.Hour);
 
-                DateTime DWSDLocalTime = DateTime.Now;
-                if ((DWSDLocalTime.Date - lastTreatedDate.Date).Days >= 1 && DWSDLocalTime.Hour > 0)
+                DateTime localTime = DateTime.Now;
+                if ((localTime.Date - lastTreatedDate.Date).Days >= 1 && localTime.Hour > 0)
                 {
 
                     if (ST_Confing.AmbassadorReport)

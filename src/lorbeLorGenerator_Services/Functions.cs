@@ -718,7 +718,7 @@ namespace lorbeLor
             keys.KeyLetters = "";
             keys.KeyNumbers = "0123456789";
             keys.KeyChars = intDigits;
-            return keys.GeneratenNumeric();
+            return keys.GenerateNumeric();
         }
 
         #region AmbassadorNotifications

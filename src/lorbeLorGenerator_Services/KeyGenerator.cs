@@ -11,7 +11,7 @@ namespace lorbeLor
         public int KeyChars { get; set; }
 
         // A random string of KeyChars characters drawn from KeyNumbers.
-        public string GeneratenNumeric()
+        public string GenerateNumeric()
         {
             StringBuilder key = new StringBuilder(KeyChars);
             byte[] random = new byte[4];
