@@ -152,7 +152,7 @@ namespace lorbeLor
                     conn.Close();
                 }
                 conn.Open();
-                int i = cmd.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 conn.Close();
                 return true;
             }
@@ -1780,7 +1780,7 @@ namespace lorbeLor
                 InsertLogs("SendNewMail", "Sending Email StrTo: " + StrTo + " Subject: " + strSubject + ", Name: " + Name + " .");
                 Mail_Parameters mailParameters = GetMailParameters();
                 MailMessage mail = new MailMessage(mailParameters.Mail_From, StrTo, strSubject, "");
-                SmtpClient smtp = new SmtpClient(mailParameters.SMTP_IP.ToString(), (int)mailParameters.SMTP_Port);
+                SmtpClient smtp = new SmtpClient(mailParameters.SMTP_IP, (int)mailParameters.SMTP_Port);
                 smtp.EnableSsl = Convert.ToBoolean(enablessl);
                 smtp.Credentials = new NetworkCredential(mailParameters.Mail_From, EmailCredential);
                 FileStream fileStream = File.OpenRead(FilePath);
@@ -2452,8 +2452,7 @@ namespace lorbeLor
 
         public T deserializeJSON<T>(string str)
         {
-            T obj = JSONserializer.Deserialize<T>(str);
-            return obj;
+            return JSONserializer.Deserialize<T>(str);
         }
 
         public void ExportAnnualReporttoExcel(DataTable AnnualDatatable)
@@ -2482,7 +2481,7 @@ namespace lorbeLor
                 csv = new StringBuilder();
                 if (AnnualDatatable.Rows.Count > 0)
                 {
-                    string header = string.Format(format, (object[])columnNames.Select(x => x.ToString()).ToArray());
+                    string header = string.Format(format, columnNames.ToArray());
                     csv.AppendLine(header);
                     foreach (DataRow row in AnnualDatatable.Rows)
                     {
