@@ -50,11 +50,12 @@ namespace lorbeLor
         #region Others
         public bool InsertLogs(string Function, string Text)
         {
+            SqlConnection conn = null;
             try
             {
                 string DateLog = DateTime.Now.ToString("yyMMddHHmmss");
                 string ApplicationName = srvName;
-                SqlConnection conn = new SqlConnection(Logsconnection);
+                conn = new SqlConnection(Logsconnection);
 
                 string Query = "Insert into StatsGenerator_Logs(ApplicationName,FunctionName,Description,Date) " +
                     "Values(@ApplicationName,@FunctionName,@Description,@DateLog)";
@@ -86,16 +87,24 @@ namespace lorbeLor
                 objFun2.InsertErrorLogs("Error Log", ex);
                 return false;
             }
+            finally
+            {
+                if (conn != null)
+                {
+                    conn.Close();
+                }
+            }
 
         }
 
         public bool InsertErrorLogs(string FunctionName, Exception exception)
         {
+            SqlConnection conn = null;
             try
             {
                 string DateLog = DateTime.Now.ToString("yyMMddHHmmss");
                 string ApplicationName = srvName;
-                SqlConnection conn = new SqlConnection(Logsconnection);
+                conn = new SqlConnection(Logsconnection);
 
                 string Query = "Insert into StatsGenerator_Logs(ApplicationName,FunctionName,Description,Date) " +
                     "Values(@ApplicationName,@FunctionName,@Description,@DateLog)";
@@ -122,6 +131,13 @@ namespace lorbeLor
             catch (Exception objException)
             {
                 return false;
+            }
+            finally
+            {
+                if (conn != null)
+                {
+                    conn.Close();
+                }
             }
 
         }
@@ -285,7 +301,10 @@ namespace lorbeLor
                                         {
                                             InsertLogs("ERROR", "Couldnt update STATUS for " + srvName + " and Down Sevice : " + serviceDescription.srv_name);
                                         }
-                                        isServiceOn = true;
+                                        else
+                                        {
+                                            isServiceOn = true;
+                                        }
                                     }
                                     else if (current_srv.priority == 0)//invalid
                                     {
@@ -326,7 +345,10 @@ namespace lorbeLor
                                             {
                                                 InsertLogs("ERROR", "Couldnt update STATUS for " + srvName + " and Down Service : " + serviceDescription.srv_name);
                                             }
-                                            isServiceOn = true;
+                                            else
+                                            {
+                                                isServiceOn = true;
+                                            }
                                         }
                                     }
                                     if (isServiceUpdatedON.Trim().ToLower().Equals("true"))
@@ -1027,6 +1049,7 @@ namespace lorbeLor
 
                 thisCommand.Connection = sqlConnInternal;
                 sqlConnInternal.Open();
+                using (sqlConnInternal)
                 using (SqlDataAdapter sda = new SqlDataAdapter(thisCommand))
                 {
                     thisCommand.CommandType = CommandType.StoredProcedure;
@@ -1783,11 +1806,14 @@ namespace lorbeLor
                 SmtpClient smtp = new SmtpClient(mailParameters.SMTP_IP, (int)mailParameters.SMTP_Port);
                 smtp.EnableSsl = Convert.ToBoolean(enablessl);
                 smtp.Credentials = new NetworkCredential(mailParameters.Mail_From, EmailCredential);
-                FileStream fileStream = File.OpenRead(FilePath);
-                Attachment attachment = new Attachment(fileStream, Name);
-                mail.Attachments.Add(attachment);
-                smtp.Send(mail);
-                mail.Dispose();
+                using (FileStream fileStream = File.OpenRead(FilePath))
+                using (smtp)
+                {
+                    Attachment attachment = new Attachment(fileStream, Name);
+                    mail.Attachments.Add(attachment);
+                    smtp.Send(mail);
+                    mail.Dispose();
+                }
                 InsertLogs("SendNewMail", "Email Sent to: " + StrTo + ",Subject: " + strSubject + ", Name: " + Name + " .");
                 return true;
             }
@@ -1886,8 +1912,9 @@ namespace lorbeLor
                     conn.Close();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                InsertErrorLogs("SetDateTreated", ex);
                 conn.Close();
             }
         }

@@ -127,6 +127,36 @@ namespace lorbeLor.Tests
         }
 
         [Fact]
+        public void AMailThatFailsLeavesTheReportFileFree()
+        {
+            Exec(Data, "update Mail_Parameters set SMTP_Port = 1");   // nothing listens there
+
+            new Functions().ExportResultPushedNot();
+
+            Assert.Empty(Directory.GetFiles(standIns.MailFolder));
+            File.AppendAllText(NotificationFile, "the next day\n");
+            Assert.Equal(new[] { NotificationHeader, "the next day" }, File.ReadAllLines(NotificationFile));
+        }
+
+        [Fact]
+        public void ATreatedDateTheDatabaseRefusesIsLogged()
+        {
+            Config();
+            Exec(Data, "pragma query_only = 1");
+            try
+            {
+                new Functions().SetDateTreated();
+            }
+            finally
+            {
+                Exec(Data, "pragma query_only = 0");
+            }
+
+            Assert.Equal("200101000000000", Rows(Data, "select Datetreated from StatsGenerator_Config")[0][0]);
+            Assert.Contains(LogLines(), l => l.StartsWith("SetDateTreated: attempt to write a readonly database"));
+        }
+
+        [Fact]
         public void ReportsRunOnceADay()
         {
             Config(dateTreated: DateTime.Now.ToString("yyMMddHHmmssfff"), ambassadorReport: true, notificationReport: true);

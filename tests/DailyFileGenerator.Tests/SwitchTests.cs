@@ -57,5 +57,25 @@ namespace lorbeLor.Tests
             Assert.Equal(new[] { "StatsGenerator0 OFF", "StatsGenerator1 ON", "StatsGenerator3 OFF" }, Statuses());
             Assert.Single(Rows(Data, "select id from Modules_Notifications"));
         }
+
+        [Fact]
+        public void ASwitchTheDatabaseRefusesLeavesThisServiceOff()
+        {
+            Config(autoSwitch: true);
+            Service(ThisService, "OFF", 0, 1);
+            Service("StatsGenerator2", "ON", 30, 2);
+            Exec(Data, "pragma query_only = 1");
+            try
+            {
+                Assert.False(new Functions().checkSrvMaintenanceAndProcess());
+            }
+            finally
+            {
+                Exec(Data, "pragma query_only = 0");
+            }
+
+            Assert.Equal(new[] { "StatsGenerator1 OFF", "StatsGenerator2 ON" }, Statuses());
+            Assert.Contains("ERROR: Couldnt update STATUS for StatsGenerator1 and Down Sevice : StatsGenerator2", LogLines());
+        }
     }
 }
