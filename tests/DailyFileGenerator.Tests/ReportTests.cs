@@ -142,7 +142,7 @@ namespace lorbeLor.Tests
         public void ATreatedDateTheDatabaseRefusesIsLogged()
         {
             Config();
-            Exec(Data, "pragma query_only = 1");
+            Exec(Data, "pragma query_only = 1");   // the stand-in's database now refuses every write
             try
             {
                 new Functions().SetDateTreated();

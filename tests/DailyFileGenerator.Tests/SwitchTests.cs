@@ -64,7 +64,7 @@ namespace lorbeLor.Tests
             Config(autoSwitch: true);
             Service(ThisService, "OFF", 0, 1);
             Service("StatsGenerator2", "ON", 30, 2);
-            Exec(Data, "pragma query_only = 1");
+            Exec(Data, "pragma query_only = 1");   // the stand-in's database now refuses every write
             try
             {
                 Assert.False(new Functions().checkSrvMaintenanceAndProcess());
